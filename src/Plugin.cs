@@ -362,6 +362,15 @@ namespace VendingMachineMod
                 () => ch.refs.afflictions.RemoveAffliction(Affliction.AfflictionType.FasterBoi));
         }
 
+        void ApplySpeedBoost(Character ch)
+        {
+            // The game's speed affliction for the effect's time; SpeedBoost 1.0 is about x2.
+            var faster = new Affliction_FasterBoi();
+            faster.totalTime = EffTime();
+            faster.moveSpeedMod = SpeedAmount.Value;
+            ch.refs.afflictions.AddAffliction(faster, false);
+        }
+
         void StartLowGrav(Character ch)
         {
             Begin("lowgrav", "fragile", () => LowGrav = true, () => LowGrav = false);
@@ -3000,6 +3009,28 @@ namespace VendingMachineMod
                 PhotonNetwork.RaiseEvent(EvChaos, picked,
                     new RaiseEventOptions { Receivers = ReceiverGroup.Others },
                     ExitGames.Client.Photon.SendOptions.SendReliable);
+        }
+
+        void RunMushroom(Character ch)
+        {
+            // Even odds: the jet fart throws the hip, torso and head upward, otherwise a random
+            // effect other than the curse, picked as in RunChaos.
+            if (UnityEngine.Random.value < 0.5f)
+            {
+                foreach (var part in new[] { BodypartType.Hip, BodypartType.Torso, BodypartType.Head })
+                {
+                    Rigidbody rig = GetRig(ch, part);
+                    if (rig != null) rig.AddForce(Vector3.up * MushroomFart.Value);
+                }
+                Say("ГРИБ: реактивный пук!");
+                return;
+            }
+            var pool = new List<string>();
+            foreach (var key in starters.Keys)
+                if (key != "curse") pool.Add(key);
+            string picked = pool[UnityEngine.Random.Range(0, pool.Count)];
+            StartEffect(ch, picked);
+            Say("ГРИБ: " + EffectName(picked));
         }
 
         void OnChaosEvent(ExitGames.Client.Photon.EventData ev)

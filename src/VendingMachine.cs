@@ -77,6 +77,19 @@ namespace VendingMachineMod
         }
     }
 
+    [HarmonyPatch(typeof(CharacterMovement), "Gravity")]
+    internal static class P_LowGravity
+    {
+        [HarmonyPostfix]
+        static void Post(CharacterMovement __instance, ref float __result)
+        {
+            // Scales only the local player's gravity: scale 0.5 halves it.
+            if (!Plugin.LowGrav) return;
+            var ch = __instance.GetComponent<Character>();
+            if (ch != null && ch.IsLocal) __result *= Plugin.GravityScale.Value;
+        }
+    }
+
     /// <summary>
     /// Order matters. An open window swallows everything and returns early, then come the hiccup
     /// jump, carpet use and inversion. Flight runs last, so it also cancels a hiccup jump and
