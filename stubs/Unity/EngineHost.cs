@@ -53,7 +53,7 @@ namespace StandIn
         public static IEnumerable<string> RenderState()
         {
             var (pos, rot, fov) = RenderPipelineManager.lastMain;
-            yield return $"camera {pos} rotation {rot} fov {fov:F1}";
+            yield return $"camera {pos} rotation {rot} fov {fov:F1}; cursor {Cursor.lockState} visible {Cursor.visible}";
             foreach (var v in UnityEngine.Object.FindObjectsOfType<Volume>())
                 foreach (var c in v.sharedProfile?.components ?? new List<VolumeComponent>())
                     if (c.active && c.Overrides().Any())

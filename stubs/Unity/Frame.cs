@@ -22,6 +22,13 @@ namespace UnityEngine
         public static void LogError(object m) => Frame.Print("Error", "Unity", m);
     }
 
+    [AttributeUsage(AttributeTargets.Class)]
+    public class DefaultExecutionOrder : Attribute
+    {
+        public int order { get; }
+        public DefaultExecutionOrder(int order) { this.order = order; }
+    }
+
     public static class Screen
     {
         public static int width => 1920;
@@ -94,7 +101,16 @@ namespace UnityEngine
             co.waitUntil = co.routine.Current is WaitForSeconds w ? Time.time + w.seconds : 0f;
         }
 
-        static IEnumerable<MonoBehaviour> Live() => behaviours.ToList().Where(b => !b.destroyed && b.isActiveAndEnabled);
+        static IEnumerable<MonoBehaviour> Live() => behaviours.ToList().Where(b => !b.destroyed && b.isActiveAndEnabled)
+            .OrderBy(Order);
+        static readonly Dictionary<Type, int> orders = new();
+        static int Order(MonoBehaviour b)
+        {
+            if (!orders.TryGetValue(b.GetType(), out int o))
+                orders[b.GetType()] = o = b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
+        static IEnumerable<MonoBehaviour> Started() => Live().Where(b => b.started);
 
         internal static void Step(float dt)
         {
@@ -102,13 +118,13 @@ namespace UnityEngine
             Time.time += dt;
             Time.frameCount++;
             foreach (var mb in Live()) if (!mb.started) { mb.started = true; Send(mb, "Start"); }
-            foreach (var mb in Live()) Send(mb, "FixedUpdate");
-            foreach (var mb in Live()) Send(mb, "Update");
-            foreach (var mb in Live()) foreach (var co in mb.coroutines.ToList()) StepCoroutine(mb, co);
-            foreach (var mb in Live()) Send(mb, "LateUpdate");
+            foreach (var mb in Started()) Send(mb, "FixedUpdate");
+            foreach (var mb in Started()) Send(mb, "Update");
+            foreach (var mb in Started()) foreach (var co in mb.coroutines.ToList()) StepCoroutine(mb, co);
+            foreach (var mb in Started()) Send(mb, "LateUpdate");
             Rendering.RenderPipelineManager.RenderCameras();
             GUI.BeginFrame();
-            foreach (var mb in Live()) Send(mb, "OnGUI");
+            foreach (var mb in Started()) Send(mb, "OnGUI");
             GUI.EndFrame();
             foreach (var o in pendingDestroy.ToList()) o.DoDestroy();
             pendingDestroy.Clear();
