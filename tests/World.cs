@@ -31,8 +31,6 @@ public abstract class World : IDisposable
     // Ends every effect (a scene change does), puts Me back at the start with the level's three items.
     static void Reset()
     {
-        foreach (var c in changed) Example.Plugin.Config[c.Key.Item1, c.Key.Item2].SetSerializedValue(c.Value);
-        changed.Clear();
         foreach (Key k in Enum.GetValues<Key>()) EngineHost.Release(k);
         EngineHost.move = EngineHost.look = Vector2.zero;
         EngineHost.LoadScene("Level");
@@ -49,7 +47,12 @@ public abstract class World : IDisposable
         EngineHost.TakeSounds();
     }
 
-    public void Dispose() { }
+    // Config changes are taken back after each test, so none outlives the run in the config file.
+    public void Dispose()
+    {
+        foreach (var c in changed) Example.Plugin.Config[c.Key.Item1, c.Key.Item2].SetSerializedValue(c.Value);
+        changed.Clear();
+    }
 
     protected static void Run(string commands)
     {
@@ -88,3 +91,4 @@ public abstract class World : IDisposable
     protected static float Status(CharacterAfflictions.STATUSTYPE t) => Me.refs.afflictions.GetCurrentStatus(t);
     protected static string Screen => string.Join("\n", EngineHost.Screen);
 }
+
