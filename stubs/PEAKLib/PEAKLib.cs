@@ -7,12 +7,11 @@ namespace PEAKLib.Core
     public class ModDefinition
     {
         static readonly Dictionary<string, ModDefinition> mods = new();
-        public string Id { get; private set; }
         public List<Items.ItemContent> Content { get; } = new();
 
         public static ModDefinition GetOrCreate(BepInPlugin metadata)
         {
-            if (!mods.TryGetValue(metadata.GUID, out var mod)) mods[metadata.GUID] = mod = new ModDefinition { Id = metadata.GUID };
+            if (!mods.TryGetValue(metadata.GUID, out var mod)) mods[metadata.GUID] = mod = new ModDefinition();
             return mod;
         }
     }

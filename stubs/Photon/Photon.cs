@@ -80,7 +80,6 @@ namespace Photon.Pun
     {
         public int ViewID;
         public RealtimePlayer Owner;
-        public bool IsMine => Owner == PhotonNetwork.LocalPlayer;
 
         public static PhotonView Find(int viewId) => FindObjectsOfType<PhotonView>().FirstOrDefault(v => v.ViewID == viewId);
 

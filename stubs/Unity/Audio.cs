@@ -7,15 +7,10 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         float[] data = new float[0];
-        public int channels { get; private set; } = 1;
-        public int frequency { get; private set; } = 44100;
-        public int samples => data.Length / Math.Max(1, channels);
-        public float length => (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, data = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+            new AudioClip { name = name, data = new float[lengthSamples * channels] };
         public bool SetData(float[] d, int offset) { Array.Copy(d, 0, data, offset, Math.Min(d.Length, data.Length - offset)); return true; }
-        public bool GetData(float[] d, int offset) { Array.Copy(data, offset, d, 0, Math.Min(d.Length, data.Length - offset)); return true; }
     }
 
     public class AudioSource : Behaviour

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime => deltaTime;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
@@ -116,7 +115,6 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             foreach (var mb in Live()) if (!mb.started) { mb.started = true; Send(mb, "Start"); }
             foreach (var mb in Started()) Send(mb, "FixedUpdate");
             foreach (var mb in Started()) Send(mb, "Update");

@@ -48,7 +48,6 @@ namespace UnityEngine
         public void SetColor(string n, Color v) => values[n] = v;
         public void SetTexture(string n, Texture v) => values[n] = v;
         public void SetVector(string n, Vector4 v) => values[n] = v;
-        public float GetFloat(string n) => values.TryGetValue(n, out var v) && v is float f ? f : 0f;
         internal override Object CloneAsset() => new Material(this);
     }
 
@@ -181,7 +180,6 @@ namespace UnityEngine
     {
         public float fieldOfView = 60f;
         public float farClipPlane = 1000f;
-        public float nearClipPlane = 0.3f;
         public float depth;
         public RenderTexture targetTexture;
 
@@ -191,7 +189,7 @@ namespace UnityEngine
 
         public void CopyFrom(Camera other)
         {
-            fieldOfView = other.fieldOfView; farClipPlane = other.farClipPlane; nearClipPlane = other.nearClipPlane;
+            fieldOfView = other.fieldOfView; farClipPlane = other.farClipPlane;
             depth = other.depth; targetTexture = other.targetTexture;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }

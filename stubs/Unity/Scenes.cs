@@ -15,7 +15,6 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active = new Scene { name = "Level" };
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
-        public static Scene GetActiveScene() => active;
 
         // The host's scene load: the level stays, the active scene changes and the event fires.
         internal static void Load(string name)
