@@ -48,7 +48,7 @@ public static class Example
             case "move": EngineHost.move = new Vector2(F(w[1]), F(w[2])); break;
             case "select": GameHost.Select(int.Parse(w[1])); break;
             case "give": GameHost.Give(string.Join(" ", w[1..^1]), int.Parse(w[^1])); break;
-            case "goto": GameHost.Goto(new Vector3(F(w[1]), F(w[2]), F(w[3]))); break;
+            case "goto": GameHost.Goto(new Vector3(F(w[1]), F(w[2]), F(w[3]))); EngineHost.Frames(1); break;
             case "biome": GameHost.SetBiome(w[1]); break;
             case "scene": EngineHost.LoadScene(w[1]); break;
             case "die": GameHost.Die(); break;
