@@ -51,6 +51,7 @@ namespace StandIn
             Me = AddCharacter("Me", me, 1001, new Vector3(0f, 0f, 5f));
             Friend = AddCharacter("Friend", friend, 2001, new Vector3(3f, 0f, 5f));
             Character.localCharacter = Me;
+            Me.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.3f);
             for (int i = 0; i < 3; i++) Give(new[] { "Granola Bar", "Compass", "Rope" }[i], i);
             Select(0);
 
