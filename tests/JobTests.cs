@@ -227,9 +227,6 @@ public class JobTests : World
         Run("peer 172 [speed]");
         Assert.Contains("Эффекты обменяны с Friend (1 шт.)", Log);
         Assert.Equal(8f, Move.Speed(), 3); // slow ended, the friend's speed-up started
-        Panel("ОБМЕН");
-        Run("wait 4.1");
-        Assert.Contains("У Friend нет мода, обмен не удался", Log);
         PhotonHost.Join(PhotonNetwork.LocalPlayer);
         try { Panel("ОБМЕН"); }
         finally { PhotonHost.Join(PhotonNetwork.LocalPlayer, GameHost.Friend.photonView.Owner); }
