@@ -11,6 +11,7 @@ namespace VendingMachineMod
     {
         public Character rider;
         Mesh mesh;
+        Material ropeMat;
         Vector3[] baseVerts, verts;
         Renderer rend;
         Transform[] tassels;
@@ -54,7 +55,7 @@ namespace VendingMachineMod
             mf.sharedMesh = mesh;
             // The tassels use a copy of the rug material with its texture cleared, so they show
             // only the rope colour.
-            var ropeMat = new Material(Plugin.GetRugMat()) { mainTexture = null, color = new Color(.95f, .85f, .55f) };
+            ropeMat = new Material(Plugin.GetRugMat()) { mainTexture = null, color = new Color(.95f, .85f, .55f) };
             if (ropeMat.HasProperty("_BaseMap")) ropeMat.SetTexture("_BaseMap", null);  // в URP текстура лежит в _BaseMap
             tassels = new Transform[4];
             for (int i = 0; i < 4; i++)
@@ -141,6 +142,6 @@ namespace VendingMachineMod
             if (rend != null) rend.enabled = hp > .2f || Mathf.Repeat(t * 8f, 1f) > .3f;
         }
 
-        void OnDestroy() { if (mesh != null) Destroy(mesh); }
+        void OnDestroy() { if (mesh != null) Destroy(mesh); if (ropeMat != null) Destroy(ropeMat); }
     }
 }

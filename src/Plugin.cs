@@ -2170,7 +2170,7 @@ namespace VendingMachineMod
                 tm.text = MachineSign.Value;
                 tm.font = font;
                 tm.fontSize = 64;
-                tm.characterSize = 0.045f;
+                tm.characterSize = SignTextSize.Value;
                 tm.anchor = TextAnchor.MiddleCenter;
                 tm.color = new Color(0.25f, 0.02f, 0.05f);
                 var r = sign.GetComponent<MeshRenderer>();
