@@ -18,11 +18,11 @@ namespace VendingMachineMod
         float born;
         float vanishAt = -1f;
         /// <summary>
-        /// The grid is 28×16 vertices, 27×15 quads, 810 triangles. SX is the length along local Z
-        /// and SZ is the width along X.
+        /// The grid is 28×16 vertices, 27×15 quads, 810 triangles. Length runs along local Z
+        /// and Width along X.
         /// </summary>
-        const int NX = 28, NZ = 16;
-        const float SX = 1.7f, SZ = 1.1f;
+        const int LengthVerts = 28, WidthVerts = 16;
+        const float Length = 1.7f, Width = 1.1f;
 
         void Start()
         {
@@ -33,19 +33,19 @@ namespace VendingMachineMod
             mesh = new Mesh { name = "CarpetMesh" };
             // Vertices are rewritten every LateUpdate.
             mesh.MarkDynamic();
-            baseVerts = new Vector3[NX * NZ];
-            var uv = new Vector2[NX * NZ];
-            for (int j = 0; j < NZ; j++) for (int i = 0; i < NX; i++)
+            baseVerts = new Vector3[LengthVerts * WidthVerts];
+            var uv = new Vector2[LengthVerts * WidthVerts];
+            for (int j = 0; j < WidthVerts; j++) for (int i = 0; i < LengthVerts; i++)
                 {
-                    float u = i / (NX - 1f), v = j / (NZ - 1f);
+                    float u = i / (LengthVerts - 1f), v = j / (WidthVerts - 1f);
                     // u runs along Z, so u = 0 is the back edge and u = 1 is the front.
-                    baseVerts[j * NX + i] = new Vector3((v - .5f) * SZ, 0f, (u - .5f) * SX);
-                    uv[j * NX + i] = new Vector2(u, v);
+                    baseVerts[j * LengthVerts + i] = new Vector3((v - .5f) * Width, 0f, (u - .5f) * Length);
+                    uv[j * LengthVerts + i] = new Vector2(u, v);
                 }
             var tris = new System.Collections.Generic.List<int>();
-            for (int j = 0; j < NZ - 1; j++) for (int i = 0; i < NX - 1; i++)
+            for (int j = 0; j < WidthVerts - 1; j++) for (int i = 0; i < LengthVerts - 1; i++)
                 {
-                    int a = j * NX + i, b = a + 1, c = a + NX, d = c + 1;
+                    int a = j * LengthVerts + i, b = a + 1, c = a + LengthVerts, d = c + 1;
                     // Each quad becomes two triangles.
                     tris.AddRange(new[] { a, c, b, b, c, d });
                 }
@@ -114,14 +114,14 @@ namespace VendingMachineMod
             {
                 var p = baseVerts[k];
                 // z maps back to u in 0..1, back to front.
-                float u = p.z / SX + .5f;
+                float u = p.z / Length + .5f;
                 // волна бежит по телу назад (в -forward)
                 float wave = Mathf.Sin(u * 9f - t * 7f) * wob * (.4f + u);
                 float ripple = Mathf.Sin(p.x * 4f + t * 3f) * .015f;
                 // передний кончик поднят
                 float bow = Mathf.Pow(Mathf.Max(0f, u - 0.8f) / 0.2f, 2f) * 0.22f;
                 // Side edges curl up by as much as 0.04 at the outer rim.
-                float side = Mathf.Abs(p.x) / (SZ * 0.5f);
+                float side = Mathf.Abs(p.x) / (Width * 0.5f);
                 verts[k] = new Vector3(p.x, wave + ripple + bow + side * side * 0.04f, p.z);
             }
             mesh.vertices = verts;
@@ -133,8 +133,8 @@ namespace VendingMachineMod
             {
                 // Bit 0 of i picks the back or front end, bit 1 picks the side. Each tassel hangs
                 // 0.06 below its corner and 0.06 past the end.
-                int cx = (i & 1) == 0 ? 0 : NX - 1, cz = (i & 2) == 0 ? 0 : NZ - 1;
-                var pt = verts[cz * NX + cx];
+                int cx = (i & 1) == 0 ? 0 : LengthVerts - 1, cz = (i & 2) == 0 ? 0 : WidthVerts - 1;
+                var pt = verts[cz * LengthVerts + cx];
                 tassels[i].localPosition = pt + new Vector3(0f, -.06f, cx == 0 ? -.06f : .06f);
                 tassels[i].localRotation = Quaternion.Euler(Mathf.Sin(t * 8f + i) * 25f, 0f, Mathf.Cos(t * 6f + i) * 20f);
             }

@@ -979,17 +979,17 @@ namespace VendingMachineMod
                     }
                     // The half on the negative side of the axis is red, the other white.
                     Color c = dx < 0 ? red : white;
-                    // shade dims one side by up to 25%. band2 adds a highlight stripe about 4 px
+                    // shade dims one side by up to 25%. highlight adds a stripe about 4 px
                     // wide, offset from the axis by 0.45 × rx.
                     float shade = 1f - Mathf.Clamp01((dy + rx * 0.3f) / rx) * 0.25f;
-                    float band2 = Mathf.Clamp01(1f - Mathf.Abs(dy + rx * 0.45f) / 4f) * 0.35f;
+                    float highlight = Mathf.Clamp01(1f - Mathf.Abs(dy + rx * 0.45f) / 4f) * 0.35f;
                     if (dist > rx) { c = Color.Lerp(c * 0.6f, Color.clear, (dist - rx) / 1.5f); }
                     else if (dist > rx - 2.5f) c = c * 0.7f;
                     // Clamped to 1 because the highlight is added on top of the colour.
                     c = new Color(
-                        Mathf.Min(1f, c.r * shade + band2),
-                        Mathf.Min(1f, c.g * shade + band2),
-                        Mathf.Min(1f, c.b * shade + band2), c.a);
+                        Mathf.Min(1f, c.r * shade + highlight),
+                        Mathf.Min(1f, c.g * shade + highlight),
+                        Mathf.Min(1f, c.b * shade + highlight), c.a);
                     tex.SetPixel(x, y, c);
                 }
             }
@@ -2227,7 +2227,7 @@ namespace VendingMachineMod
                 burstTimes.Add(Time.time + 0.1f + i * 0.3f + UnityEngine.Random.value * 0.1f);
             if (fanfareClip == null)
                 fanfareClip = Tone("fanfare", new[] { 523f, 659f, 784f, 1047f, 784f, 1047f, 1319f }, 0.12f);
-            Camera cam = UnityEngine.Camera.main;
+            Camera cam = Camera.main;
             Vector3 at = cam != null ? cam.transform.position : Vector3.zero;
             // A little louder than the other sounds, capped at full volume.
             AudioSource.PlayClipAtPoint(fanfareClip, at, Mathf.Clamp01(MachineVolume.Value * 1.2f));
@@ -3136,8 +3136,8 @@ namespace VendingMachineMod
             try
             {
                 Item baseItem = null;
-                string bn = CarpetBaseItem.Value.Trim();
-                if (bn.Length > 0) ItemDatabase.TryGetItem(bn, out baseItem);
+                string baseName = CarpetBaseItem.Value.Trim();
+                if (baseName.Length > 0) ItemDatabase.TryGetItem(baseName, out baseItem);
                 if (baseItem == null)
                     foreach (var n in carpetBaseCandidates)
                         if (ItemDatabase.TryGetItem(n, out baseItem)) break;
@@ -3276,7 +3276,7 @@ namespace VendingMachineMod
             Texture2D src = GetRugTex();
             int s = 128;
             var tex = new Texture2D(s, s, TextureFormat.RGBA32, false);
-            float cosA = 0.707f, sgA = 0.707f;  // rotated 45 degrees
+            float cosA = 0.707f, sinA = 0.707f;  // rotated 45 degrees
             for (int y = 0; y < s; y++)
             {
                 for (int x = 0; x < s; x++)
@@ -3284,8 +3284,8 @@ namespace VendingMachineMod
                     float px = x - s / 2f, py = y - s / 2f;
                     // The rug fills about 79 px (0.62 × 128) along the diagonal and 51 px (0.4 ×
                     // 128) across it; everything outside is clear.
-                    float u = (px * cosA + py * sgA) / (s * 0.62f) + 0.5f;
-                    float v = (-px * sgA + py * cosA) / (s * 0.4f) + 0.5f;
+                    float u = (px * cosA + py * sinA) / (s * 0.62f) + 0.5f;
+                    float v = (-px * sinA + py * cosA) / (s * 0.4f) + 0.5f;
                     v += Mathf.Sin(u * 9f) * 0.04f;  // slight wave
                     if (u < 0f || u > 1f || v < 0f || v > 1f) { tex.SetPixel(x, y, Color.clear); continue; }
                     tex.SetPixel(x, y, src.GetPixelBilinear(u, v));
@@ -3323,13 +3323,13 @@ namespace VendingMachineMod
             if (gold.HasProperty("_BaseMap")) gold.SetTexture("_BaseMap", null);
             for (int side = -1; side <= 1; side += 2)
             {
-                GameObject tas = GameObject.CreatePrimitive(PrimitiveType.Capsule);
-                UnityEngine.Object.DestroyImmediate(tas.GetComponent<Collider>());
-                tas.name = "Tassel";
-                tas.transform.SetParent(roll.transform, false);
-                tas.transform.localPosition = new Vector3(0.33f * side, -0.04f, 0f);
-                tas.transform.localScale = new Vector3(0.035f, 0.05f, 0.035f);
-                tas.GetComponent<Renderer>().sharedMaterial = gold;
+                GameObject tassel = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+                UnityEngine.Object.DestroyImmediate(tassel.GetComponent<Collider>());
+                tassel.name = "Tassel";
+                tassel.transform.SetParent(roll.transform, false);
+                tassel.transform.localPosition = new Vector3(0.33f * side, -0.04f, 0f);
+                tassel.transform.localScale = new Vector3(0.035f, 0.05f, 0.035f);
+                tassel.GetComponent<Renderer>().sharedMaterial = gold;
             }
             int layer = root.gameObject.layer;
             foreach (Transform t in roll.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = layer;
@@ -3651,7 +3651,7 @@ namespace VendingMachineMod
             int cols = 9;
             // 36 dots, 9 per edge, going clockwise from the top. Every third dot is lit, and the
             // pattern moves 14 steps a second while spinning and 4 when idle.
-            float rr = 12f * ui;
+            float dotSize = 12f * ui;
             int phase = phoneSpinning ? Mathf.FloorToInt(now * 14f) : Mathf.FloorToInt(now * 4f);
             int idx = 0;
             for (int edge = 0; edge < 4; edge++)
@@ -3665,7 +3665,7 @@ namespace VendingMachineMod
                     else if (edge == 2) pos = new Vector2(screen.xMax - t * screen.width, screen.yMax - 8f * ui);
                     else pos = new Vector2(screen.x + 8f * ui, screen.yMax - t * screen.height);
                     bool on = (idx + phase) % 3 == 0;
-                    Fill(new Rect(pos.x - rr / 2f, pos.y - rr / 2f, rr, rr), texDot,
+                    Fill(new Rect(pos.x - dotSize / 2f, pos.y - dotSize / 2f, dotSize, dotSize), texDot,
                         on ? new Color(1f, 0.95f, 0.4f) : new Color(1f, 0.6f, 0.2f, 0.35f));
                 }
             }
